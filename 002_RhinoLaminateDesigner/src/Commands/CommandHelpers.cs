@@ -94,7 +94,7 @@ internal static class CommandHelpers
         var materials = new MaterialLibraryStore().Load();
         var calculation = new CalculationService();
         return (
-            calculation.BuildWeightSummary(project, materials, includePartsWithoutObjects: true),
-            calculation.BuildQuantitySurvey(project, materials, includePartsWithoutObjects: true));
+            calculation.BuildWeightSummary(project, materials),
+            calculation.BuildQuantitySurvey(project, materials));
     }
 }

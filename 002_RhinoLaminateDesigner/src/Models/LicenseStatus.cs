@@ -3,8 +3,8 @@ namespace RhinoLaminateDesigner.Models;
 public sealed record LicenseStatus(
     LicenseStatusKind Kind,
     string Message,
-    DateTimeOffset? ExpiresUtc,
-    int? DaysRemaining)
+    DateTimeOffset? ExpiresUtc = null,
+    int? DaysRemaining = null)
 {
     /// <summary>
     /// Only an active trial or an activated licence permits use; every other kind blocks it.

@@ -234,17 +234,17 @@ public sealed class LicensingService
         if (!string.IsNullOrWhiteSpace(state.LicenseKey) && state.ActivatedUtc is not null)
         {
             if (!IsStateSignatureValid(state))
-                return new(LicenseStatusKind.LockedOut, "The local licence/trial record appears to have been edited.");
+                return new(LicenseStatusKind.Invalid, "The local licence/trial record appears to have been edited.");
 
             if (!string.Equals(state.MachineFingerprintHash, machineFingerprintHash, StringComparison.Ordinal))
-                return new(LicenseStatusKind.LockedOut, "This licence was activated on a different Windows user or machine.");
+                return new(LicenseStatusKind.Invalid, "This licence was activated on a different Windows user or machine.");
 
             if (state.ValidationFailure is not null)
-                return new(state.ValidationCode == "EXPIRED" ? LicenseStatusKind.Expired : LicenseStatusKind.LockedOut, state.ValidationFailure, state.LicenseExpiresUtc);
+                return new(state.ValidationCode == "EXPIRED" ? LicenseStatusKind.LicenseExpired : LicenseStatusKind.Invalid, state.ValidationFailure, state.LicenseExpiresUtc);
 
             if (state.LicenseExpiresUtc is { } licenseExpires && now >= licenseExpires)
             {
-                return new(LicenseStatusKind.Expired, $"Your paid licence expired on {licenseExpires.LocalDateTime:d}. Renew it, then check licence status.", licenseExpires, 0);
+                return new(LicenseStatusKind.LicenseExpired, $"Your paid licence expired on {licenseExpires.LocalDateTime:d}. Renew it, then check licence status.", licenseExpires, 0);
             }
 
             var lastValidated = state.LastValidatedUtc ?? state.ActivatedUtc.Value;
@@ -268,10 +268,10 @@ public sealed class LicensingService
             return new(LicenseStatusKind.NotStarted, $"Trial not started. A {config.TrialDays}-day trial is available.");
 
         if (!IsStateSignatureValid(state))
-            return new(LicenseStatusKind.LockedOut, "The local licence/trial record appears to have been edited.");
+            return new(LicenseStatusKind.Invalid, "The local licence/trial record appears to have been edited.");
 
         if (!string.Equals(state.MachineFingerprintHash, machineFingerprintHash, StringComparison.Ordinal))
-            return new(LicenseStatusKind.LockedOut, "This trial was started on a different Windows user or machine.");
+            return new(LicenseStatusKind.Invalid, "This trial was started on a different Windows user or machine.");
 
         var remainingDays = (int)Math.Ceiling((state.TrialExpiresUtc.Value - now).TotalDays);
         if (remainingDays > 0)

@@ -349,7 +349,7 @@ public sealed class SetupWizardService
         AddPageBorder(doc, page);
         var topRight = page.PageHeight - SheetTopMarginMm;
         tableService.PlaceQuantitySurveyTableOnPage(doc, page, qsRows, new Point3d(SheetSideMarginMm, topRight, 0));
-        tableService.PlaceWeightSummaryTableOnPage(doc, page, summaryRows, new Point3d(page.PageWidth - SheetSideMarginMm, topRight, 0), includeTotalHeightColumn: true);
+        tableService.PlaceWeightSummaryTableOnPage(doc, page, summaryRows, new Point3d(page.PageWidth - SheetSideMarginMm, topRight, 0), anchorToTopRight: true);
 
         var reportBounds = BoundingBoxForLayers(doc, DescendantLayers(doc, topLayer));
         AddReportDetailViews(doc, page, topLayer, reportBounds);

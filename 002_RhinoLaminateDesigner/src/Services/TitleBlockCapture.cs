@@ -36,7 +36,7 @@ public static class TitleBlockCaptureCoordinator
         return !string.IsNullOrWhiteSpace(name);
     }
 
-    public static void NotifyTitleBlocksChanged(Guid? selectedId)
+    public static void NotifyTitleBlocksChanged(Guid? selectedId = null)
     {
         // With no subscribers this does nothing.
         TitleBlocksChanged?.Invoke(selectedId);

@@ -1,6 +1,7 @@
 using Rhino;
 using Rhino.Display;
 using Rhino.DocObjects;
+using Rhino.FileIO;
 using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Input.Custom;
@@ -292,7 +293,7 @@ public sealed class TitleBlockService
         }
     }
 
-    private static List<RhinoObject> ImportTitleBlockObjects(RhinoDoc doc, string path, IReadOnlySet<Guid> existingObjectIds, string titleBlockName)
+    private static List<RhinoObject> ImportTitleBlockObjects(RhinoDoc doc, string path, ISet<Guid> existingObjectIds, string titleBlockName)
     {
         if (!doc.Import(path))
         {

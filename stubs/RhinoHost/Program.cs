@@ -1,0 +1,80 @@
+// Stand-in for the Rhino host program (Rhino.exe): opens a JSON document file (or a new millimetre
+// document), loads BelvaTra.dll beside it the way Rhino loads a .rhp and reads Rhino's command line
+// from standard input. See README.md.
+using Rhino;
+using Rhino.DocObjects;
+using Rhino.PlugIns;
+using Rhino.UI;
+
+namespace RhinoHost;
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main(string[] args)
+    {
+        if (args.Length > 0)
+            StandInHost.OpenDocument(args[0]);
+        else
+            StandInHost.NewDocument();
+        RhinoApp.WriteLine("Document: " + (args.Length > 0 ? args[0] : "new, millimetres"));
+
+        try
+        {
+            var code = StandInHost.LoadPlugIn(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BelvaTra.dll"), out var error);
+            RhinoApp.WriteLine(code == LoadReturnCode.Success ? "BelvaTra loaded." : "BelvaTra did not load: " + error);
+        }
+        catch (Exception exception)
+        {
+            RhinoApp.WriteLine("BelvaTra did not load: " + exception.Message);
+        }
+
+        string? line;
+        while ((line = StandInHost.ReadLine()?.Trim()) is not null)
+        {
+            if (line.Length == 0)
+                continue;
+
+            RhinoApp.WriteLine("Command: " + line);
+            if (line.Equals("Exit", StringComparison.OrdinalIgnoreCase))
+                break;
+
+            var space = line.IndexOf(' ');
+            var name = space < 0 ? line : line.Substring(0, space);
+            var argument = space < 0 ? "" : line.Substring(space + 1).Trim();
+            try
+            {
+                Run(RhinoDoc.ActiveDoc!, name, argument);
+            }
+            catch (Exception exception)
+            {
+                RhinoApp.WriteLine(exception.ToString());
+            }
+        }
+
+        StandInHost.ShutDown();
+    }
+
+    private static void Run(RhinoDoc doc, string name, string argument)
+    {
+        switch (name.ToLowerInvariant())
+        {
+            case "sellayer":
+                var index = doc.Layers.FindByFullPath(argument, -1);
+                var ids = doc.Objects.GetObjectList(ObjectType.AnyObject).Where(obj => obj.Attributes.LayerIndex == index).Select(obj => obj.Id);
+                RhinoApp.WriteLine(index < 0 ? $"No layer \"{argument}\"." : $"{doc.Objects.Select(ids, true)} object(s) selected.");
+                break;
+            case "selnone":
+                doc.Objects.UnselectAll();
+                break;
+            case "save":
+                StandInHost.SaveDocument(doc, argument);
+                RhinoApp.WriteLine("Saved " + argument);
+                break;
+            default:
+                var result = StandInHost.RunCommand(name);
+                RhinoApp.WriteLine(result is null ? $"Unknown command: {name}" : $"{name}: {result}");
+                break;
+        }
+    }
+}
