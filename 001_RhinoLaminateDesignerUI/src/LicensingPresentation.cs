@@ -8,6 +8,7 @@ namespace RhinoLaminateDesigner.UI;
 /// <summary>Flow container that sizes each child button to fit its text.</summary>
 internal sealed class LicensingButtonsPanel : FlowLayoutPanel
 {
+    private new int DeviceDpi { get { using var graphics = CreateGraphics(); return (int)graphics.DpiX; } } // Mono's WinForms has no Control.DeviceDpi
     public LicensingButtonsPanel()
     {
         AutoSize = true;
@@ -84,6 +85,7 @@ internal sealed class LicensingButtonsPanel : FlowLayoutPanel
 /// <summary>Labeled section containing the status text and action area.</summary>
 internal sealed class LicensingGroupBox : GroupBox
 {
+    private new int DeviceDpi { get { using var graphics = CreateGraphics(); return (int)graphics.DpiX; } } // Mono's WinForms has no Control.DeviceDpi
     private readonly Label _status;
     private readonly Control _actions;
 

@@ -118,7 +118,7 @@ public sealed class OptionsDialog : Form
         // Trial is offered only before any trial starts. Activation stays available until the
         // status is Licensed, so expired or invalid keys can be replaced.
         _startTrial.Enabled = status.Kind == LicenseStatusKind.NotStarted;
-        _activateLicence.Enabled = status.Kind != LicenseStatusKind.Licensed;
+        _activateLicence.Enabled = status.Kind != LicenseStatusKind.Activated;
         // Renew, check and local removal all need a saved key. Check is also disabled while a
         // check is running, to avoid overlapping requests.
         var hasLicenceKey = !string.IsNullOrWhiteSpace(_licensing.LoadState().LicenseKey);
@@ -132,16 +132,16 @@ public sealed class OptionsDialog : Form
     {
         LicenseStatusKind.NotStarted => "Use the buttons below to start the trial, purchase a licence, or activate a licence.",
         LicenseStatusKind.TrialExpired => "Purchase or activate a licence below to continue using BelvaTra.",
-        LicenseStatusKind.OfflineGrace => "Use Check Licence Status below; your saved key will be used.",
+        LicenseStatusKind.OfflineGraceExpired => "Use Check Licence Status below; your saved key will be used.",
         LicenseStatusKind.Invalid => "Check Licence Status to retry, or contact Fabrikam if the problem continues.",
-        LicenseStatusKind.Expired => "Select Renew Licence, then Check Licence Status after payment.",
-        LicenseStatusKind.NotConfigured => "Keygen licensing is not configured for this build.",
+        LicenseStatusKind.LicenseExpired => "Select Renew Licence, then Check Licence Status after payment.",
+        LicenseStatusKind.ConfigurationMissing => "Keygen licensing is not configured for this build.",
         _ => string.Empty,
     };
 
     private async Task CheckLicenceStatus()
     {
-        var result = await _licensing.CheckSavedLicenseAsync(forceCheckIn: true);
+        var result = await _licensing.CheckSavedLicenseAsync(force: true);
         // The dialog can be closed while the check is awaited; touching controls after disposal
         // would throw.
         if (IsDisposed) return;

@@ -1,0 +1,60 @@
+using Rhino.DocObjects;
+using RhinoLaminateDesigner.Models;
+using RhinoLaminateDesigner.Services;
+
+namespace RhinoLaminateDesigner.UI;
+
+/// <summary>
+/// Chooses what the setup wizard builds from: the top layer whose child layers are the moulded
+/// parts, the title block for the drawing sheets, and the sheet size.
+/// </summary>
+public sealed class SetupWizardDialog : Form
+{
+    private readonly ComboBox _layer = new() { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList, DisplayMember = nameof(Layer.FullPath) };
+    private readonly ComboBox _titleBlock = new() { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList, DisplayMember = nameof(TitleBlockDefinition.Name) };
+    private readonly ComboBox _pageSize = new() { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList };
+
+    public SetupWizardDialog(Rhino.RhinoDoc doc)
+    {
+        Text = "Laminate Setup Wizard";
+        StartPosition = FormStartPosition.CenterParent;
+        FormBorderStyle = FormBorderStyle.FixedDialog;
+        MaximizeBox = false;
+        MinimizeBox = false;
+        ShowInTaskbar = false;
+        ClientSize = new Size(520, 170);
+        Padding = new Padding(12);
+        // Only layers with child layers can hold parts.
+        var layers = doc.Layers.Where(layer => !layer.IsDeleted);
+        _layer.Items.AddRange(layers.Where(layer => layers.Any(child => child.ParentLayerId == layer.Id)).OrderBy(layer => layer.FullPath).ToArray<object>());
+        if (_layer.Items.Count > 0) _layer.SelectedIndex = 0;
+        _titleBlock.Items.AddRange(new PluginOptionsStore().Load().TitleBlocks.OrderBy(item => item.Name).ToArray<object>());
+        if (_titleBlock.Items.Count > 0) _titleBlock.SelectedIndex = 0;
+        _pageSize.Items.AddRange(Enum.GetValues(typeof(WizardPageSize)).Cast<object>().ToArray());
+        _pageSize.SelectedItem = WizardPageSize.A2;
+        var fields = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, RowCount = 3 };
+        fields.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+        fields.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        fields.Controls.Add(new Label { Text = "Parts layer", AutoSize = true, Anchor = AnchorStyles.Left }, 0, 0);
+        fields.Controls.Add(_layer, 1, 0);
+        fields.Controls.Add(new Label { Text = "Title block", AutoSize = true, Anchor = AnchorStyles.Left }, 0, 1);
+        fields.Controls.Add(_titleBlock, 1, 1);
+        fields.Controls.Add(new Label { Text = "Sheet size", AutoSize = true, Anchor = AnchorStyles.Left }, 0, 2);
+        fields.Controls.Add(_pageSize, 1, 2);
+        var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, AutoSize = true };
+        var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, AutoSize = true };
+        var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.RightToLeft };
+        buttons.Controls.AddRange([cancel, ok]);
+        Controls.Add(fields);
+        Controls.Add(buttons);
+        AcceptButton = ok;
+        CancelButton = cancel;
+    }
+
+    public Layer? SelectedLayer => _layer.SelectedItem as Layer;
+
+    /// <summary>Null when no title blocks are saved; the sheets are then made without one.</summary>
+    public TitleBlockDefinition? SelectedTitleBlock => _titleBlock.SelectedItem as TitleBlockDefinition;
+
+    public WizardPageSize SelectedPageSize => (WizardPageSize)_pageSize.SelectedItem!;
+}
