@@ -34,6 +34,14 @@ internal static class Modal
         return shown;
     }
 
+    /// <summary>Answers a save or open file dialog with the path, as a user types it and presses Save or Open.</summary>
+    public static Func<Form, DialogResult> FileName(string path) => form =>
+    {
+        Find<ComboBox>(form, box => box.GetType() == typeof(ComboBox) && box.DropDownStyle != ComboBoxStyle.DropDownList).Text = path;
+        Click(Find<Button>(form, button => button.Text is "Save" or "Open"));
+        return DialogResult.OK;
+    };
+
     /// <summary>Clicks the button with that text below root, whether or not its tab is showing.</summary>
     public static void Click(Control root, string text) => Click(Find<Button>(root, button => button.Text == text));
 

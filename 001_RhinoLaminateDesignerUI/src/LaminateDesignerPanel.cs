@@ -88,11 +88,11 @@ public sealed class LaminateDesignerPanel : UserControl
     _tabs.TabPages.Add(_materialsTab);
     _tabs.TabPages.Add(_optionsTab);
     _tabs.TabPages.Add(overviewTab);
-    _tabs.Selecting += (_, args) =>
+    _tabs.Deselecting += (_, args) =>
     {
       // Leaving the Materials tab is vetoed when the embedded library editor declines to leave,
       // keeping the user on the tab with unsaved edits.
-      if (_tabs.SelectedTab == _materialsTab && args.TabPage != _materialsTab && !TryLeaveMaterials())
+      if (args.TabPage == _materialsTab && !TryLeaveMaterials())
         args.Cancel = true;
     };
     _tabs.SelectedIndexChanged += (_, _) => EnsureEmbeddedEditor();
