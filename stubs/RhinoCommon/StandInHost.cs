@@ -88,29 +88,44 @@ public static class StandInHost
         return ReadLine();
     }
 
-    private static string? ReadConsoleLine()
+    /// <summary>
+    /// Takes the next standard input line without waiting: false while none has arrived; the line is
+    /// null at the end of input. The host's message loop polls it between commands.
+    /// </summary>
+    public static bool TryReadConsoleLine(out string? line)
     {
+        line = null;
         if (_endOfInput)
-            return null;
+            return true;
 
         if (_consoleLines is null)
         {
             var lines = _consoleLines = new BlockingCollection<string?>();
             new Thread(() =>
             {
-                string? line;
-                while ((line = Console.In.ReadLine()) is not null)
-                    lines.Add(line);
+                string? next;
+                while ((next = Console.In.ReadLine()) is not null)
+                    lines.Add(next);
                 lines.Add(null);
             }) { IsBackground = true }.Start();
         }
 
+        if (!_consoleLines.TryTake(out line))
+            return false;
+        _endOfInput = line is null;
+        return true;
+    }
+
+    private static string? ReadConsoleLine()
+    {
         string? next;
-        // Open windows keep working while the command line waits.
-        while (!_consoleLines.TryTake(out next, 20))
+        // Open windows keep working while a getter waits on the command line.
+        while (!TryReadConsoleLine(out next))
+        {
             if (Application.OpenForms.Count > 0)
                 Application.DoEvents();
-        _endOfInput = next is null;
+            Thread.Sleep(10);
+        }
         return next;
     }
 }

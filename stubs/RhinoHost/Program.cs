@@ -5,6 +5,7 @@ using Rhino;
 using Rhino.DocObjects;
 using Rhino.PlugIns;
 using Rhino.UI;
+using System.Windows.Forms;
 
 namespace RhinoHost;
 
@@ -29,30 +30,57 @@ internal static class Program
             RhinoApp.WriteLine("BelvaTra did not load: " + exception.Message);
         }
 
-        string? line;
-        while ((line = StandInHost.ReadLine()?.Trim()) is not null)
+        // The message loop runs on the main thread; between commands a timer takes the next command
+        // line. A command that asks for something reads its answer from the same input.
+        var commandLine = new System.Windows.Forms.Timer { Interval = 20 };
+        var running = false;
+        commandLine.Tick += (_, _) =>
         {
-            if (line.Length == 0)
-                continue;
-
-            RhinoApp.WriteLine("Command: " + line);
-            if (line.Equals("Exit", StringComparison.OrdinalIgnoreCase))
-                break;
-
-            var space = line.IndexOf(' ');
-            var name = space < 0 ? line : line.Substring(0, space);
-            var argument = space < 0 ? "" : line.Substring(space + 1).Trim();
+            if (running || !StandInHost.TryReadConsoleLine(out var line))
+                return;
+            running = true;
             try
             {
-                Run(RhinoDoc.ActiveDoc!, name, argument);
+                if (!Execute(line?.Trim()))
+                {
+                    commandLine.Stop();
+                    Application.ExitThread();
+                }
             }
-            catch (Exception exception)
+            finally
             {
-                RhinoApp.WriteLine(exception.ToString());
+                running = false;
             }
-        }
-
+        };
+        commandLine.Start();
+        Application.Run();
         StandInHost.ShutDown();
+    }
+
+    /// <summary>Runs one command line; false at Exit or the end of input.</summary>
+    private static bool Execute(string? line)
+    {
+        if (line is null)
+            return false;
+        if (line.Length == 0)
+            return true;
+
+        RhinoApp.WriteLine("Command: " + line);
+        if (line.Equals("Exit", StringComparison.OrdinalIgnoreCase))
+            return false;
+
+        var space = line.IndexOf(' ');
+        var name = space < 0 ? line : line.Substring(0, space);
+        var argument = space < 0 ? "" : line.Substring(space + 1).Trim();
+        try
+        {
+            Run(RhinoDoc.ActiveDoc!, name, argument);
+        }
+        catch (Exception exception)
+        {
+            RhinoApp.WriteLine(exception.ToString());
+        }
+        return true;
     }
 
     private static void Run(RhinoDoc doc, string name, string argument)
