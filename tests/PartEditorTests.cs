@@ -168,4 +168,45 @@ public sealed class PartEditorTests : IDisposable
         Assert.Equal(2, layers.Rows[0].Cells[PlyColumn(layers, "Keel")].Value);
         Assert.DoesNotContain(layers.Columns.Cast<DataGridViewColumn>(), column => Equals(column.Tag, "Bottom"));
     }
+
+    [Fact]
+    public void LayersTravelByClipboardAndFileWithCustomColumnsAndFibreFractionsShow()
+    {
+        var editor = NewPartWithTwoZones("Deck");
+        var layers = Layers(editor);
+        SetLayer(layers, 0, "DBC-400", 1, 1);
+        Modal.Run(() => Modal.Click(editor, "Custom Columns"), form =>
+        {
+            Modal.Click(form, "Add");
+            return DialogResult.OK;
+        });
+        var custom = layers.Columns.Cast<DataGridViewColumn>().Single(column => column.HeaderText == "New column");
+        layers.Rows[0].Cells[custom.Name].Value = "Cure 24h";
+        var path = Path.Combine(TestStorage.Home, Guid.NewGuid().ToString("N") + ".cwlayers.json");
+        Modal.Run(() => Modal.Click(editor, "Export Layers"), _ => DialogResult.Yes, Modal.FileName(path));
+        Modal.Run(() => Modal.Click(editor, "Copy Layers"), _ => DialogResult.Yes);
+        Modal.Click(editor, "Cancel");
+
+        editor = NewPartWithTwoZones("Cabin");
+        layers = Layers(editor);
+        Modal.Run(() => Modal.Click(editor, "Paste Layers"), _ => DialogResult.Yes);
+        Assert.Equal(2, layers.Rows.Count);
+        Assert.Equal("Cure 24h", layers.Rows[1].Cells[layers.Columns.Cast<DataGridViewColumn>().Single(column => column.HeaderText == "New column").Name].Value);
+        Modal.Run(() => Modal.Click(editor, "Import Layers"), Modal.FileName(path), _ => DialogResult.No);
+        Assert.Equal("DBC-400", Assert.Single(layers.Rows.Cast<DataGridViewRow>()).Cells["Material"].Value);
+
+        SetLayer(layers, 0, "DBC-400", 1, 1);
+        Modal.Find<CheckBox>(editor, box => box.Text == "Show Wf").Checked = true;
+        Modal.Click(editor, "Save");
+        var part = SavedPart("Cabin");
+        Assert.True(part.ShowFibreWeightFraction);
+        Assert.Equal("Cure 24h", part.Layers[0].CustomValues[part.CustomColumns.Single().Id]);
+        Modal.Find<ListBox>(_panel).SelectedIndex = 0;
+        Plugin.CommandLine.Enqueue("0,0,0");
+        Modal.Click(_panel, "Insert Part Table");
+        var texts = Plugin.TableTexts(_doc);
+        Assert.Contains("Wf (%)", texts);
+        var wf = FibreFractionDisplay.Values(new MaterialLibraryStore().Load().Single(material => material.Name == "DBC-400"), part.Layers[0].Process).FibreWeight;
+        Assert.Contains(wf, texts);
+    }
 }
