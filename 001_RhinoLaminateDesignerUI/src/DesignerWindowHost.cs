@@ -11,6 +11,29 @@ internal static class DesignerWindowHost
     public static DialogResult ShowChildDialog(Form child, Control owner) => child.ShowDialog(OwnerForm(owner));
 
     /// <summary>
+    /// Makes the form a small fixed dialog with an accept and a Cancel button at its bottom. Docked
+    /// controls stack in reverse order of adding, so the form adds its own Top-docked controls after.
+    /// </summary>
+    public static void SetUpDialog(Form dialog, string title, Size clientSize, string acceptText = "OK")
+    {
+        dialog.Text = title;
+        dialog.StartPosition = FormStartPosition.CenterParent;
+        dialog.FormBorderStyle = FormBorderStyle.FixedDialog;
+        dialog.MaximizeBox = false;
+        dialog.MinimizeBox = false;
+        dialog.ShowInTaskbar = false;
+        dialog.ClientSize = clientSize;
+        dialog.Padding = new Padding(12);
+        var ok = new Button { Text = acceptText, DialogResult = DialogResult.OK, AutoSize = true };
+        var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, AutoSize = true };
+        var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.RightToLeft };
+        buttons.Controls.AddRange([cancel, ok]);
+        dialog.Controls.Add(buttons);
+        dialog.AcceptButton = ok;
+        dialog.CancelButton = cancel;
+    }
+
+    /// <summary>
     /// An owner not yet placed in a window has no top-level form, and the child is then unowned.
     /// </summary>
     private static Form? OwnerForm(Control owner) => owner.TopLevelControl as Form;

@@ -16,14 +16,7 @@ public sealed class SetupWizardDialog : Form
 
     public SetupWizardDialog(Rhino.RhinoDoc doc)
     {
-        Text = "Laminate Setup Wizard";
-        StartPosition = FormStartPosition.CenterParent;
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = false;
-        MinimizeBox = false;
-        ShowInTaskbar = false;
-        ClientSize = new Size(520, 170);
-        Padding = new Padding(12);
+        DesignerWindowHost.SetUpDialog(this, "Laminate Setup Wizard", new Size(520, 170));
         // Only layers with child layers can hold parts.
         var layers = doc.Layers.Where(layer => !layer.IsDeleted);
         _layer.Items.AddRange(layers.Where(layer => layers.Any(child => child.ParentLayerId == layer.Id)).OrderBy(layer => layer.FullPath).ToArray<object>());
@@ -41,14 +34,7 @@ public sealed class SetupWizardDialog : Form
         fields.Controls.Add(_titleBlock, 1, 1);
         fields.Controls.Add(new Label { Text = "Sheet size", AutoSize = true, Anchor = AnchorStyles.Left }, 0, 2);
         fields.Controls.Add(_pageSize, 1, 2);
-        var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, AutoSize = true };
-        var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, AutoSize = true };
-        var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.RightToLeft };
-        buttons.Controls.AddRange([cancel, ok]);
         Controls.Add(fields);
-        Controls.Add(buttons);
-        AcceptButton = ok;
-        CancelButton = cancel;
     }
 
     public Layer? SelectedLayer => _layer.SelectedItem as Layer;

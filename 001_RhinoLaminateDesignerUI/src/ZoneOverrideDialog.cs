@@ -11,25 +11,11 @@ public sealed class ZoneOverrideDialog : Form
 
     public ZoneOverrideDialog()
     {
-        Text = "Manual Zone Values";
-        StartPosition = FormStartPosition.CenterParent;
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = false;
-        MinimizeBox = false;
-        ShowInTaskbar = false;
-        ClientSize = new Size(440, 150);
-        Padding = new Padding(12);
-        var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, AutoSize = true };
-        var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, AutoSize = true };
-        var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.RightToLeft };
-        buttons.Controls.AddRange([cancel, ok]);
+        DesignerWindowHost.SetUpDialog(this, "Manual Zone Values", new Size(440, 150));
         // Docked controls stack in reverse order of adding.
         Controls.Add(_replace);
         Controls.Add(_keep);
         Controls.Add(new Label { Text = "Some zones of the selected parts have manual values.", AutoSize = true, Dock = DockStyle.Top, Margin = new Padding(0, 0, 0, 6) });
-        Controls.Add(buttons);
-        AcceptButton = ok;
-        CancelButton = cancel;
     }
 
     public bool KeepOverrides => _keep.Checked;

@@ -126,8 +126,6 @@ public sealed class Layer
             _hiddenIn.Add(viewportId);
     }
 
-    public bool GetPerViewportVisible(Guid viewportId) => !_hiddenIn.Contains(viewportId);
-
     internal Layer Clone()
     {
         var copy = (Layer)MemberwiseClone();

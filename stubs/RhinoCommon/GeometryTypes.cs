@@ -59,14 +59,6 @@ public sealed class Mesh : GeometryBase
 public class Brep : GeometryBase
 {
     internal override ObjectType Kind => ObjectType.Brep;
-
-    public static Brep CreateFromCornerPoints(Point3d corner1, Point3d corner2, Point3d corner3, Point3d corner4, double tolerance)
-    {
-        var brep = new Brep();
-        brep.Pts.AddRange(new[] { corner1, corner2, corner3, corner4 });
-        brep.Faces.Add(new[] { 0, 1, 2, 3 });
-        return brep;
-    }
 }
 
 public sealed class Extrusion : Brep

@@ -132,8 +132,6 @@ public sealed class ObjectTable
 
     public Guid AddHatch(Hatch hatch, ObjectAttributes attributes) => Add(hatch, attributes);
 
-    public Guid AddBrep(Brep brep, ObjectAttributes attributes) => Add(brep, attributes);
-
     /// <summary>Guid.Empty when the index names no live block definition.</summary>
     public Guid AddInstanceObject(int instanceDefinitionIndex, Transform instanceXform, ObjectAttributes attributes) =>
         instanceDefinitionIndex < 0 || instanceDefinitionIndex >= _doc.InstanceDefinitions.Items.Count ||
