@@ -81,6 +81,7 @@ public sealed class PartEditorTests : IDisposable
         SetLayer(layers, 0, "DBC-400", 2, 1);
         Modal.Click(editor, "Add Layer");
         SetLayer(layers, 1, "DBC-400", 1, 0);
+        Assert.All(layers.Rows.Cast<DataGridViewRow>(), row => Assert.Equal(layers.Columns.Count, row.Cells.Count));
 
         var metrics = Modal.All(editor).OfType<DataGridView>().SelectMany(grid => grid.Rows.Cast<DataGridViewRow>())
             .SelectMany(row => row.Cells.Cast<DataGridViewCell>()).Select(cell => Convert.ToString(cell.Value)).ToList();

@@ -305,12 +305,11 @@ namespace RhinoLaminateDesigner.UI
             // the catalogue spelling.
             row.Cells["Order"].Value = selectedType;
             var current = Convert.ToString(row.Cells["Material"].Value);
-            // Each row gets its own combo cell, because the material choices depend on that row's
-            // type; the column itself has no items.
-            var combo = new DataGridViewComboBoxCell
-            {
-                DisplayStyle = DataGridViewComboBoxDisplayStyle.ComboBox
-            };
+            // Each row's combo cell gets its own choices, because they depend on that row's type;
+            // the column itself has no items. The cell is refilled, not replaced: Mono inserts a
+            // cell assigned to Cells[name] instead of replacing it, which shifts the row's cells.
+            var combo = (DataGridViewComboBoxCell)row.Cells["Material"];
+            combo.Items.Clear(); combo.Value = null;
             var layerMaterials = _materials
                 .Where(material => MaterialTypeCatalog.MatchesLayerType(material, selectedType))
                 .Select(material => material.Name)
@@ -325,7 +324,6 @@ namespace RhinoLaminateDesigner.UI
                 combo.Value = !string.IsNullOrWhiteSpace(current) && layerMaterials.Contains(current)
                     ? current
                     : layerMaterials[0];
-            row.Cells["Material"] = combo;
             if (applyDefaultAngle) ApplyDefaultAngleFromMaterial(row);
         }
 
