@@ -86,6 +86,30 @@ public sealed class DesignerWindowTests : IDisposable
     }
 
     [Fact]
+    public void AKeySavedWithoutActivationIsRefusedByCheckAndCanBeRemoved()
+    {
+        var state = LicensingService.Instance.LoadState();
+        state.LicenseKey = "EDITED-IN";
+        File.WriteAllText(LicensingService.Instance.StatePath, System.Text.Json.JsonSerializer.Serialize(state));
+        Assert.Equal(LicenseStatusKind.TrialActive, LicensingService.Instance.GetStatus().Kind);
+        var options = Options(Panel());
+
+        Assert.Equal("BelvaTra Licensing: Activate a licence before checking its status.",
+            Assert.Single(Modal.Run(() => Modal.Click(options, "Check Licence Status"))));
+        string? renewal = null;
+        Modal.Run(() => Modal.Click(options, "Renew Licence"), form =>
+        {
+            renewal = Modal.Find<TextBox>(form).Text;
+            return DialogResult.Cancel;
+        });
+        Assert.Equal(BelvaTraLinks.RenewLicenceUrl, renewal);
+        var removed = Modal.Run(() => Modal.Click(options, "Deactivate Local Licence"), _ => DialogResult.Yes, _ => DialogResult.OK);
+        Assert.Equal("BelvaTra Licensing: Local activation details have been removed.", removed[1]);
+        Assert.Null(LicensingService.Instance.LoadState().LicenseKey);
+        Assert.False(Modal.Find<Button>(options, button => button.Text == "Deactivate Local Licence").Enabled);
+    }
+
+    [Fact]
     public void AboutAndEulaShowTheirTexts()
     {
         var options = Options(Panel());
