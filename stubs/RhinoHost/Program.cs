@@ -5,6 +5,8 @@ using Rhino;
 using Rhino.DocObjects;
 using Rhino.PlugIns;
 using Rhino.UI;
+using System.Drawing;
+using System.Globalization;
 using System.Windows.Forms;
 
 namespace RhinoHost;
@@ -91,6 +93,24 @@ internal static class Program
                 var index = doc.Layers.FindByFullPath(argument, -1);
                 var ids = doc.Objects.GetObjectList(ObjectType.AnyObject).Where(obj => obj.Attributes.LayerIndex == index).Select(obj => obj.Id);
                 RhinoApp.WriteLine(index < 0 ? $"No layer \"{argument}\"." : $"{doc.Objects.Select(ids, true)} object(s) selected.");
+                break;
+            case "layercolor":
+                // The Layers panel's colour change: a copy of the layer with the new colour goes through Modify.
+                var split = argument.LastIndexOf(' ');
+                var path = split < 0 ? argument : argument.Substring(0, split).Trim();
+                var hex = split < 0 ? "" : argument.Substring(split + 1);
+                var layerIndex = doc.Layers.FindByFullPath(path, -1);
+                if (layerIndex < 0)
+                    RhinoApp.WriteLine($"No layer \"{path}\".");
+                else if (hex.Length != 7 || hex[0] != '#' || !int.TryParse(hex.Substring(1), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var rgb))
+                    RhinoApp.WriteLine($"Not a colour: \"{hex}\" (#RRGGBB).");
+                else
+                {
+                    var layer = new Layer();
+                    layer.CopyAttributesFrom(doc.Layers[layerIndex]);
+                    layer.Color = Color.FromArgb(rgb >> 16, (rgb >> 8) & 255, rgb & 255);
+                    RhinoApp.WriteLine(doc.Layers.Modify(layer, layerIndex, false) ? $"{path} is now {hex}." : $"{path} was not changed.");
+                }
                 break;
             case "selnone":
                 doc.Objects.UnselectAll();
