@@ -33,6 +33,20 @@ internal static class DesignerWindowHost
         dialog.CancelButton = cancel;
     }
 
+    /// <summary>Adds a table of labelled fields at the top of the dialog, one row each.</summary>
+    public static void AddFields(Form dialog, params (string Label, Control Field)[] rows)
+    {
+        var fields = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, RowCount = rows.Length };
+        fields.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+        fields.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        for (var row = 0; row < rows.Length; row++)
+        {
+            fields.Controls.Add(new Label { Text = rows[row].Label, AutoSize = true, Anchor = AnchorStyles.Left }, 0, row);
+            fields.Controls.Add(rows[row].Field, 1, row);
+        }
+        dialog.Controls.Add(fields);
+    }
+
     /// <summary>
     /// An owner not yet placed in a window has no top-level form, and the child is then unowned.
     /// </summary>

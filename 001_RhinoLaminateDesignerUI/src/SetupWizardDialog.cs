@@ -25,16 +25,7 @@ public sealed class SetupWizardDialog : Form
         if (_titleBlock.Items.Count > 0) _titleBlock.SelectedIndex = 0;
         _pageSize.Items.AddRange(Enum.GetValues(typeof(WizardPageSize)).Cast<object>().ToArray());
         _pageSize.SelectedItem = WizardPageSize.A2;
-        var fields = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, RowCount = 3 };
-        fields.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-        fields.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        fields.Controls.Add(new Label { Text = "Parts layer", AutoSize = true, Anchor = AnchorStyles.Left }, 0, 0);
-        fields.Controls.Add(_layer, 1, 0);
-        fields.Controls.Add(new Label { Text = "Title block", AutoSize = true, Anchor = AnchorStyles.Left }, 0, 1);
-        fields.Controls.Add(_titleBlock, 1, 1);
-        fields.Controls.Add(new Label { Text = "Sheet size", AutoSize = true, Anchor = AnchorStyles.Left }, 0, 2);
-        fields.Controls.Add(_pageSize, 1, 2);
-        Controls.Add(fields);
+        DesignerWindowHost.AddFields(this, ("Parts layer", _layer), ("Title block", _titleBlock), ("Sheet size", _pageSize));
     }
 
     public Layer? SelectedLayer => _layer.SelectedItem as Layer;
