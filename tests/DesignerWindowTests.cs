@@ -165,6 +165,15 @@ public sealed class DesignerWindowTests : IDisposable
         Assert.Contains("Laminate Reports", pages);
         Assert.Contains(pages, page => page.StartsWith("Hull"));
         Assert.Contains("Hull (2 zones", Parts(panel).Items[0].ToString());
+
+        var hull = Plugin.LayerAt(_doc, "Vessel::Hull");
+        var renamed = new Rhino.DocObjects.Layer();
+        renamed.CopyAttributesFrom(hull);
+        renamed.Name = "Shell";
+        Assert.True(_doc.Layers.Modify(renamed, hull.Index, true));
+        shown = Modal.Run(() => Modal.Click(panel, "Setup Wizard"), _ => DialogResult.OK, _ => DialogResult.Yes, _ => DialogResult.OK);
+        Assert.Contains("Updated parts: 1", shown.Last());
+        Assert.Equal("Shell", Assert.Single(Project().Parts).Name);
     }
 
     [Fact]
@@ -188,11 +197,16 @@ public sealed class DesignerWindowTests : IDisposable
         Assert.Equal("BelvaTra: Updated parts: 1", updated.Last());
         Assert.Equal(new[] { 4.0, 10.0 }, Project().Parts[0].Zones.Where(zone => !zone.IsGroup).Select(zone => zone.AreaM2).OrderBy(area => area));
 
+        project = Project();
+        // A remaining part whose zone layer has since gained sublayers fails the document check.
+        project.Parts.Add(new MouldedPart { Name = "Deck", Zones = { new CoverageZone { Name = "Panel", RhinoLayerId = Plugin.LayerAt(_doc, "Vessel::Hull").Id, AreaM2 = 1 } } });
+        new ProjectStore().Save(_doc, project);
         SelectFirstPart(panel);
-        Modal.Run(() => Modal.Click(panel, "Delete Part"), _ => DialogResult.Yes);
-        Assert.Empty(Project().Parts);
+        var deleted = Modal.Run(() => Modal.Click(panel, "Delete Part"), _ => DialogResult.Yes);
+        Assert.StartsWith("Coverage hierarchy requires correction: Layer 'Vessel::Hull' has sublayers", deleted.Last());
+        Assert.Equal("Deck", Assert.Single(Project().Parts).Name);
         Assert.DoesNotContain("DBC-400", Plugin.TableTexts(_doc));
-        Assert.Equal(0, Parts(panel).Items.Count);
+        Assert.StartsWith("Deck", Assert.Single(Parts(panel).Items.Cast<object>()).ToString());
         Assert.Equal("BelvaTra: Select a moulded part to edit.", Assert.Single(Modal.Run(() => Modal.Click(panel, "Edit Part"))));
     }
 

@@ -72,6 +72,11 @@ public sealed class MaterialsTabTests : IDisposable
         new ProjectStore().Save(_doc, project);
         var summary = RhinoLaminateDesigner.Commands.CommandHelpers.BuildReports(_doc).Summary;
         Assert.Equal(14 * stored.WettedMassKgPerM2(LaminateProcess.Hand), summary.Sum(row => row.MassKg), 6);
+
+        // A column bound after the grid's sizing was configured is stacked like the others.
+        Grid.Columns.Add("Extra", "Extra notes");
+        Grid.Font = new System.Drawing.Font(Grid.Font.FontFamily, Grid.Font.Size + 1);
+        Assert.Equal("Extra\nnotes", Grid.Columns["Extra"].HeaderText);
     }
 
     [Fact]

@@ -121,6 +121,17 @@ public sealed class PartEditorTests : IDisposable
         var part = SavedPart("Main Deck");
         Assert.Equal(3, part.Layers[0].PlyCountFor(part.Zones[0].Id));
         Assert.Single(new ProjectStore().Load(_doc).Parts);
+
+        // A zone deleted and added again under its name in one save doesn't take the old layer.
+        Modal.Click(_panel, "Edit Part");
+        editor = Editor();
+        var zones = Zones(editor);
+        zones.CurrentCell = zones.Rows[1].Cells["Name"];
+        Modal.Run(() => Modal.Click(editor, "Delete Zone"), _ => DialogResult.Yes);
+        Modal.Click(editor, "Add Zone");
+        zones.Rows[1].Cells["Name"].Value = "Topsides";
+        Assert.Equal("BelvaTra: The part could not be saved: Could not create zone layer 'Topsides'.", Assert.Single(Modal.Run(() => Modal.Click(editor, "Save"))));
+        Assert.Equal(new[] { "Main Deck::Bottom", "Main Deck::Topsides" }, SavedPart("Main Deck").Zones.Select(zone => CoverageZoneSyncService.FindLayer(_doc, zone.RhinoLayerId)?.FullPath));
     }
 
     [Fact]
@@ -209,5 +220,16 @@ public sealed class PartEditorTests : IDisposable
         Assert.Contains("Wf (%)", texts);
         var wf = FibreFractionDisplay.Values(new MaterialLibraryStore().Load().Single(material => material.Name == "DBC-400"), part.Layers[0].Process).FibreWeight;
         Assert.Contains(wf, texts);
+
+        // A conflicting material imported as a copy takes a name that the package doesn't use.
+        var library = new MaterialLibraryStore().Load().Single(material => material.Name == "DBC-400");
+        var package = LaminateLayerTransfer.Create(new[] { "DBC-400", "DBC-400 (Imported 1)" }.Select(name => new LaminateLayer { MaterialName = name }), [], new[] { library, library });
+        package.Materials[0].DefaultWasteMarginPercent = 11;
+        package.Materials[1].DefaultWasteMarginPercent = 22;
+        package.Materials[1].Name = "DBC-400 (Imported 1)";
+        File.WriteAllText(path, package.Serialize());
+        editor = NewPartWithTwoZones("Cockpit");
+        Modal.Run(() => Modal.Click(editor, "Import Layers"), Modal.FileName(path), _ => DialogResult.No, _ => DialogResult.No);
+        Assert.Equal(new[] { "DBC-400 (Imported 2)", "DBC-400 (Imported 1)" }, Layers(editor).Rows.Cast<DataGridViewRow>().Select(row => row.Cells["Material"].Value));
     }
 }

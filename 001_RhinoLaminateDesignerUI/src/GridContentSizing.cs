@@ -25,7 +25,8 @@ internal static class GridContentSizing
 	public static Action Configure(DataGridView grid, bool sizeColumns = true, bool threeLineHeaders = false, Func<DataGridViewColumn, string> headerText = null)
 	{
 		// Header texts are captured once, flattened, before FixRows runs. Each sizing pass stacks
-		// from these originals, not from the text a previous pass already stacked.
+		// from these originals, not from the text a previous pass already stacked; a column bound
+		// later stacks from its own header, which FixRows has just flattened.
 		var headers = grid.Columns.Cast<DataGridViewColumn>().ToDictionary(column => column, column => column.HeaderText.Replace("\n", " "));
 		var queued = false;
 
@@ -60,7 +61,7 @@ internal static class GridContentSizing
 				foreach (DataGridViewColumn column in grid.Columns)
 				{
 					var font = column.HeaderCell.InheritedStyle.Font;
-					column.HeaderText = StackHeader(headerText?.Invoke(column) ?? headers[column], font);
+					column.HeaderText = StackHeader(headerText?.Invoke(column) ?? (headers.TryGetValue(column, out var original) ? original : column.HeaderText), font);
 					column.HeaderCell.Style.WrapMode = DataGridViewTriState.True;
 					column.Width = PreferredWidth(column);
 				}

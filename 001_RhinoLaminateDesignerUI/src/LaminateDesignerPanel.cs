@@ -586,7 +586,10 @@ public sealed class LaminateDesignerPanel : UserControl
     // gone from the project.
     foreach (var partId in selectedIds)
       partTableGeometryService.DeleteLinkedPartTables(doc, partId);
-    UpdateLinkedReportTables(doc, project, new MaterialLibraryStore().Load());
+    // The deletion is saved; a remaining part that fails validation leaves the report tables as
+    // they are and is shown, and the list is still refreshed.
+    try { UpdateLinkedReportTables(doc, project, new MaterialLibraryStore().Load()); }
+    catch (System.Exception ex) { MessageBox.Show(this, ex.Message, "Coverage hierarchy requires correction"); }
     RefreshViewSafe();
   }
 

@@ -290,7 +290,6 @@ public sealed class OptionsDialog : Form
             return;
         }
 
-        selected.TitleBlock.Name = nameDialog.Value;
         var replace = MessageBox.Show(this, "Replace the saved geometry for this title block?", "BelvaTra Options",
             MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
         if (replace == DialogResult.Cancel) return;
@@ -306,9 +305,10 @@ public sealed class OptionsDialog : Form
             if (result.WasCancelled) return;
             if (!result.Success) { MessageBox.Show(this, result.Message, "BelvaTra Options", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
         }
-        // This is reached only if the user did not cancel and any recapture succeeded. LoadOptions
-        // reloads from disk and clears the selection, so the edited item is reselected by Id
-        // afterwards.
+        // This is reached only if the user did not cancel and any recapture succeeded, so only then
+        // is the new name taken. LoadOptions reloads from disk and clears the selection, so the
+        // edited item is reselected by Id afterwards.
+        selected.TitleBlock.Name = nameDialog.Value;
         _store.Save(_options);
         LoadOptions();
         RefreshTitleBlocks(selected.TitleBlock.Id);

@@ -319,10 +319,12 @@ namespace RhinoLaminateDesigner.UI
                 .ToArray();
             combo.Items.AddRange(layerMaterials);
             // With no matching materials the cell stays empty, and BuildLayer then skips the row.
-            // Otherwise an unmatched current material is replaced by the first alphabetical one.
+            // Otherwise the current material, matched ignoring case as the list is, takes its
+            // catalogue spelling, and an unmatched one is replaced by the first alphabetical one.
             if (layerMaterials.Length > 0)
-                combo.Value = !string.IsNullOrWhiteSpace(current) && layerMaterials.Contains(current)
-                    ? current
+                combo.Value = !string.IsNullOrWhiteSpace(current) &&
+                    layerMaterials.Cast<string>().FirstOrDefault(name => name.Equals(current, StringComparison.OrdinalIgnoreCase)) is { } match
+                    ? match
                     : layerMaterials[0];
             if (applyDefaultAngle) ApplyDefaultAngleFromMaterial(row);
         }

@@ -9,11 +9,16 @@ using Rhino.UI;
 
 namespace Rhino.Input.Custom;
 
-public abstract class GetBaseClass
+public abstract class GetBaseClass : IDisposable
 {
     private string _prompt = "";
     private bool _acceptNothing;
     private protected GetResult _result = GetResult.Cancel;
+
+    /// <summary>Rhino's getters hold native memory; this one holds nothing to release.</summary>
+    public void Dispose()
+    {
+    }
 
     public void SetCommandPrompt(string prompt) => _prompt = prompt;
 

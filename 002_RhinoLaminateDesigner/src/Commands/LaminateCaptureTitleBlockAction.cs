@@ -39,6 +39,7 @@ public static class LaminateCaptureTitleBlockAction
             return Result.Cancel;
         }
 
+        name = name.Trim();
         var store = new PluginOptionsStore();
         var options = store.Load();
         // Names must be unique ignoring case. A duplicate cancels before anything is captured.

@@ -134,7 +134,7 @@ public sealed class CalculationService
                 bool isResin = resins.Values.Contains(row);
                 string quantityName = !isResin &&
                     materialLookup.TryGetValue(row.Name, out var ledgerMaterial) &&
-                    ledgerMaterial.Type == "Fairing" &&
+                    MaterialTypeCatalog.Normalize(ledgerMaterial.Type) == "Fairing" &&
                     ledgerMaterial.FairingSiteMixed
                         ? row.Name + " - Filler"
                         : row.Name;

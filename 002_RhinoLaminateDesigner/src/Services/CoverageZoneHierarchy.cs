@@ -106,10 +106,12 @@ public static class CoverageZoneHierarchy
 
     public static void Validate(MouldedPart part, RhinoDoc? doc = null)
     {
-        // Called first so every later parent lookup finds exactly one parent and no walk loops.
-        Ordered(part.Zones);
+        // Repeated identities are reported first, since the walk below would report them as a
+        // cycle.
         if (part.Zones.Select(zone => zone.Id).Distinct().Count() != part.Zones.Count)
             throw new InvalidOperationException("Coverage zone identities must be unique.");
+        // Called next so every later parent lookup finds exactly one parent and no walk loops.
+        Ordered(part.Zones);
         // Null parent groups the root zones together, so root names must be unique too.
         foreach (var siblings in part.Zones.GroupBy(zone => zone.ParentZoneId))
         {

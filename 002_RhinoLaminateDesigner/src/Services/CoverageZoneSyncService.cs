@@ -197,12 +197,15 @@ public static class CoverageZoneSyncService
             var parentZoneId = zone.ParentZoneId is Guid value
                 ? part.Zones.Single(item => item.Id == value).RhinoLayerId
                 : partLayer.Id;
+            // An unlinked zone never adopts a layer of a zone removed in this save, since that
+            // layer is purged below.
             var original = children.FirstOrDefault(layer =>
                 layer.IsDeleted == false &&
                 (zone.RhinoLayerId != Guid.Empty
                     ? layer.Id == zone.RhinoLayerId
                     : layer.ParentLayerId == parentZoneId &&
-                      layer.Name.Equals(zone.Name, StringComparison.OrdinalIgnoreCase)));
+                      layer.Name.Equals(zone.Name, StringComparison.OrdinalIgnoreCase) &&
+                      !deleted.Contains(layer)));
             if (original == null)
             {
                 var layerIndex = doc.Layers.Add(new Layer

@@ -89,15 +89,15 @@ public sealed class LaminateLayerTransfer
             if (choice is null) return null;
             if (choice == false)
             {
-                // Picks the first free suffix, e.g. "Carbon (Imported 1)", then "(Imported 2)" if
-                // that is taken.
+                // Picks the first suffix free in the list and in the package, e.g. "Carbon
+                // (Imported 1)", then "(Imported 2)" if that is taken.
                 int number = 1;
                 string newName;
                 do
                 {
                     newName = $"{name} (Imported {number++})";
                 }
-                while (resolvedMaterials.Any(material =>
+                while (resolvedMaterials.Concat(Materials).Any(material =>
                     material.Name.Equals(newName, StringComparison.OrdinalIgnoreCase)));
                 // The imported definition and every layer using it are renamed, so the layers
                 // point at the copy instead of the local material.

@@ -46,7 +46,7 @@ public sealed class ReportTableGeometryService
 
     public void PlaceWeightSummaryTableOnPage(RhinoDoc doc, RhinoPageView page, IReadOnlyList<SummaryRow> rows, Point3d anchor, bool anchorToTopRight = false)
     {
-        DrawWeightSummaryTable(doc, rows, anchor, Guid.NewGuid(), ReportTablePlacement.PageSpace(page.MainViewport.Id), ReportTableAnchor.TopRight, null, null);
+        DrawWeightSummaryTable(doc, rows, anchor, Guid.NewGuid(), ReportTablePlacement.PageSpace(page.MainViewport.Id), anchorToTopRight ? ReportTableAnchor.TopRight : ReportTableAnchor.TopLeft, null, null);
         doc.Views.Redraw();
     }
 

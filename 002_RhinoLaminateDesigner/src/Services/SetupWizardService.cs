@@ -48,8 +48,9 @@ public sealed class SetupWizardService
             // The total is Count + 1 because the report sheet is one more step, reported after the
             // loop with index Count.
             reportProgress?.Invoke($"Processing {partLayer.Name}...", index, partLayers.Count + 1);
-            // This match is by name only. The validation pass above also matches by layer id.
-            var existing = project.Parts.FirstOrDefault(part => part.Name.Equals(partLayer.Name, StringComparison.OrdinalIgnoreCase));
+            // Matched as in the validation pass above: by layer id, so a renamed part layer finds its
+            // part, or by name.
+            var existing = project.Parts.FirstOrDefault(part => part.RhinoLayerId == partLayer.Id || part.Name.Equals(partLayer.Name, StringComparison.OrdinalIgnoreCase));
 
             if (existing is not null)
             {

@@ -23,7 +23,7 @@ public sealed class TitleBlockService
 
     public TitleBlockCaptureResult CaptureTitleBlock(RhinoDoc doc, string path)
     {
-        var getter = new GetObject();
+        using var getter = new GetObject();
         getter.SetCommandPrompt("Select title block geometry to save");
         getter.GeometryFilter = ObjectType.AnyObject;
         getter.GroupSelect = true;
