@@ -197,8 +197,9 @@ public static class CoverageZoneSyncService
             var parentZoneId = zone.ParentZoneId is Guid value
                 ? part.Zones.Single(item => item.Id == value).RhinoLayerId
                 : partLayer.Id;
-            // An unlinked zone never adopts a layer of a zone removed in this save, since that
-            // layer is purged below.
+            // An unlinked zone never adopts the layer of a zone removed in this save, since that
+            // layer is purged below; its new layer can't take that name while the old one stands,
+            // so such a save is refused.
             var original = children.FirstOrDefault(layer =>
                 layer.IsDeleted == false &&
                 (zone.RhinoLayerId != Guid.Empty
