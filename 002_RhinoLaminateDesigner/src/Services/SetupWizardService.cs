@@ -33,13 +33,14 @@ public sealed class SetupWizardService
         var result = new SetupWizardResult();
 
         var partLayers = ChildLayers(doc, topLayer).ToList();
+        // A part belongs to a layer by layer id, so a renamed part layer finds its part, or by name.
+        MouldedPart? Existing(Layer layer) => project.Parts.FirstOrDefault(part => part.RhinoLayerId == layer.Id || part.Name.Equals(layer.Name, StringComparison.OrdinalIgnoreCase));
         // This pass runs BuildPart over every layer and throws its result away. A layer that would
         // throw stops the run before any part is changed, before any prompt and before any sheet
         // is made.
         foreach (var candidate in partLayers)
         {
-            var candidateExisting = project.Parts.FirstOrDefault(part => part.RhinoLayerId == candidate.Id || part.Name.Equals(candidate.Name, StringComparison.OrdinalIgnoreCase));
-            BuildPart(doc, candidate, candidateExisting, false, false);
+            BuildPart(doc, candidate, Existing(candidate), false, false);
         }
 
         for (var index = 0; index < partLayers.Count; index++)
@@ -48,9 +49,7 @@ public sealed class SetupWizardService
             // The total is Count + 1 because the report sheet is one more step, reported after the
             // loop with index Count.
             reportProgress?.Invoke($"Processing {partLayer.Name}...", index, partLayers.Count + 1);
-            // Matched as in the validation pass above: by layer id, so a renamed part layer finds its
-            // part, or by name.
-            var existing = project.Parts.FirstOrDefault(part => part.RhinoLayerId == partLayer.Id || part.Name.Equals(partLayer.Name, StringComparison.OrdinalIgnoreCase));
+            var existing = Existing(partLayer);
 
             if (existing is not null)
             {
