@@ -53,7 +53,7 @@ public static class LaminateCaptureTitleBlockAction
         var definition = new TitleBlockDefinition
         {
             Id = Guid.NewGuid(),
-            Name = name.Trim()
+            Name = name
         };
         // The file name comes from the new Id, so the capture path is known before the geometry is
         // written.

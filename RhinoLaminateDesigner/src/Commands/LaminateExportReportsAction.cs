@@ -14,9 +14,7 @@ public static class LaminateExportReportsAction
     {
         if (!LicensingGate.EnsureCommandFeatureAvailable())
             return Result.Cancel;
-        var reports = CommandHelpers.BuildReports(doc);
-        var summary = reports.Summary;
-        var quantitySurvey = reports.QuantitySurvey;
+        var (summary, quantitySurvey) = CommandHelpers.BuildReports(doc);
         var folder = CommandHelpers.DefaultExportFolder(doc);
 
         var exportService = new ExportService();

@@ -24,8 +24,7 @@ public static class LaminatePlaceQuantitySurveyAction
         if (picker.CommandResult() != Result.Success)
             return picker.CommandResult();
 
-        var service = new ReportTableGeometryService();
-        service.PlaceQuantitySurveyTable(doc, quantitySurvey, picker.Point());
+        new ReportTableGeometryService().PlaceQuantitySurveyTable(doc, quantitySurvey, picker.Point());
         RhinoApp.WriteLine("Placed quantity survey Rhino table.");
         return Result.Success;
     }

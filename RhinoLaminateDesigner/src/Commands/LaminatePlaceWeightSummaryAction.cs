@@ -24,8 +24,7 @@ public static class LaminatePlaceWeightSummaryAction
         if (picker.CommandResult() != Result.Success)
             return picker.CommandResult();
 
-        var service = new ReportTableGeometryService();
-        service.PlaceWeightSummaryTable(doc, summary, picker.Point());
+        new ReportTableGeometryService().PlaceWeightSummaryTable(doc, summary, picker.Point());
         RhinoApp.WriteLine("Placed weight summary Rhino table.");
         return Result.Success;
     }

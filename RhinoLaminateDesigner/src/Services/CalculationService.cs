@@ -75,7 +75,7 @@ public sealed class CalculationService
                 foreach (var zone in applicableZones)
                 {
                     double zoneArea = zone.EffectiveAreaM2 * layer.PlyCountFor(zone.Id) * layer.OverlapFactor;
-                    bool fairingPart = MaterialTypeCatalog.Normalize(material.Type) == "Fairing";
+                    bool isFairing = MaterialTypeCatalog.Normalize(material.Type) == "Fairing";
 
                     if (!materialRows.TryGetValue(material.Name, out var materialAccumulator))
                     {
@@ -86,11 +86,11 @@ public sealed class CalculationService
                     materialAccumulator.AreaM2 += zoneArea;
                     bool includeFillerInPartWeight =
                         MaterialTypeCatalog.Normalize(material.Type) is "Gelcoat" or "Paint" ||
-                        fairingPart && !material.FairingSiteMixed;
+                        isFairing && !material.FairingSiteMixed;
                     materialAccumulator.MaterialKg += zoneArea *
                         (includeFillerInPartWeight
                             ? material.WettedMassKgPerM2(layer.Process)
-                            : fairingPart
+                            : isFairing
                                 ? material.WettedMassKgPerM2(layer.Process) - material.ResinMassKgPerM2(layer.Process)
                                 : MaterialMassKgPerM2(material, layer.Process));
 
@@ -107,7 +107,7 @@ public sealed class CalculationService
                         resins.Add(resinName, resinAccumulator);
                     }
 
-                    if (fairingPart)
+                    if (isFairing)
                     {
                         string fairingKey = material.Name + " - Filler";
                         var wasteOverride = project.MaterialWasteMarginsPercent
@@ -125,7 +125,7 @@ public sealed class CalculationService
             }
         }
 
-        var rows = materialRows.Values
+        return materialRows.Values
             .OrderBy(row => row.MaterialType)
             .ThenBy(row => row.Name)
             .Concat(resins.Values.OrderBy(row => row.Name))
@@ -158,7 +158,6 @@ public sealed class CalculationService
                     isResin);
             })
             .ToList();
-        return rows;
     }
 
     private static string ResinQuantityName(string? system)
@@ -178,16 +177,16 @@ public sealed class CalculationService
 
     public (double TotalMass, double CgX, double CgY, double CgZ) BuildTotals(IEnumerable<SummaryRow> rows)
     {
-        var materialRows = rows.ToList();
-        double totalMass = materialRows.Sum(row => row.MassKg);
+        var summaryRows = rows.ToList();
+        double totalMass = summaryRows.Sum(row => row.MassKg);
         if (totalMass <= 0)
             return (0, 0, 0, 0);
 
         return (
             totalMass,
-            materialRows.Sum(row => row.MassKg * row.CgXmm) / totalMass,
-            materialRows.Sum(row => row.MassKg * row.CgYmm) / totalMass,
-            materialRows.Sum(row => row.MassKg * row.CgZmm) / totalMass);
+            summaryRows.Sum(row => row.MassKg * row.CgXmm) / totalMass,
+            summaryRows.Sum(row => row.MassKg * row.CgYmm) / totalMass,
+            summaryRows.Sum(row => row.MassKg * row.CgZmm) / totalMass);
     }
 
     private static double LayerWettedMass(

@@ -103,8 +103,7 @@ public static class CoverageZoneSyncService
     {
         var layer = FindPartLayer(doc, part);
         if (layer == null) return part;
-        var wizard = new SetupWizardService();
-        var fresh = wizard.BuildPartFromLayer(doc, layer, part, true, true);
+        var fresh = new SetupWizardService().BuildPartFromLayer(doc, layer, part, true, true);
         foreach (var zone in fresh.Zones)
         {
             var original = part.Zones.FirstOrDefault(item => item.Id == zone.Id);
@@ -194,7 +193,7 @@ public static class CoverageZoneSyncService
         {
             // The ordered pass handles parents first, so a group's RhinoLayerId is set before its
             // subzones look it up.
-            var parentZoneId = zone.ParentZoneId is Guid value
+            var parentLayerId = zone.ParentZoneId is Guid value
                 ? part.Zones.Single(item => item.Id == value).RhinoLayerId
                 : partLayer.Id;
             // An unlinked zone never adopts the layer of a zone removed in this save, since that
@@ -204,7 +203,7 @@ public static class CoverageZoneSyncService
                 layer.IsDeleted == false &&
                 (zone.RhinoLayerId != Guid.Empty
                     ? layer.Id == zone.RhinoLayerId
-                    : layer.ParentLayerId == parentZoneId &&
+                    : layer.ParentLayerId == parentLayerId &&
                       layer.Name.Equals(zone.Name, StringComparison.OrdinalIgnoreCase) &&
                       !deleted.Contains(layer)));
             if (original == null)
@@ -212,7 +211,7 @@ public static class CoverageZoneSyncService
                 var layerIndex = doc.Layers.Add(new Layer
                 {
                     Name = zone.Name,
-                    ParentLayerId = parentZoneId,
+                    ParentLayerId = parentLayerId,
                     Color = zone.ColorArgb.HasValue ? System.Drawing.Color.FromArgb(zone.ColorArgb.Value) : System.Drawing.Color.White
                 });
                 if (layerIndex < 0) throw new InvalidOperationException($"Could not create zone layer '{zone.Name}'.");
@@ -221,7 +220,7 @@ public static class CoverageZoneSyncService
             var updated = new Layer();
             updated.CopyAttributesFrom(original);
             updated.Name = zone.Name;
-            updated.ParentLayerId = parentZoneId;
+            updated.ParentLayerId = parentLayerId;
             // A layer's own colour is kept unless the zone's colour was edited; the zone then
             // reads back the layer's actual colour.
             if (zone.IsColorEdited && zone.ColorArgb.HasValue)

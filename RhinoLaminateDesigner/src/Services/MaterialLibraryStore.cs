@@ -218,8 +218,7 @@ public sealed class MaterialLibraryStore
             };
             // A missing hand thickness defaults to 0.2 mm, so a coating always has a thickness and
             // a mass after this step.
-            var thickness = material.HandThicknessMm ?? 0.2;
-            material.HandThicknessMm = thickness;
+            material.HandThicknessMm ??= 0.2;
             // Fairing always uses the hand thickness for vacuum; gelcoat and paint keep their own
             // vacuum thickness and fall back to hand only when it is missing.
             material.VacuumThicknessMm = material.Type == "Fairing"

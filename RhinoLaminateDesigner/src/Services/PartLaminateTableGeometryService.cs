@@ -167,9 +167,9 @@ public sealed class PartLaminateTableGeometryService
         var zoneWidth = BuildZoneWidth(zones, orderedLayers);
         var zoneSectionWidth = zones.Count * zoneWidth;
         var totalWidth = designWidth + zoneSectionWidth;
-        const double rowHeight = 5.5;
-        const double headingHeight = 6.0;
-        const double stackedHeadingHeight = 9.0;
+        const double rowHeight = BodyRowHeight;
+        const double headingHeight = HeadingRowHeight;
+        const double stackedHeadingHeight = StackedHeadingRowHeight;
         var top = anchor.Y;
         var left = anchorMode == PartTableAnchor.TopRight ? anchor.X - totalWidth : anchor.X;
         var z = anchor.Z;
@@ -350,8 +350,7 @@ public sealed class PartLaminateTableGeometryService
             if (zoneLayerDisplay is not null && zoneLayerDisplay.TryGetValue(zone.Id, out var display))
             {
                 AddSolidFill(doc, attrs, x, y, zoneWidth, rowHeight, z, display);
-                var zoneLayer = doc.Layers[display.LayerIndex];
-                headerLayerId = zoneLayer.Id;
+                headerLayerId = doc.Layers[display.LayerIndex].Id;
                 var fillAttrs = CoverageFillAttributes(attrs, display.LayerIndex);
                 headerText = ContrastingTextColor(fillAttrs.DrawColor(doc));
                 headerPlotText = ContrastingTextColor(fillAttrs.ComputedPlotColor(doc));
@@ -437,8 +436,8 @@ public sealed class PartLaminateTableGeometryService
         var labelWidth = width - quantityWidth;
         var totals = BuildPartTotals(part, materialLookup);
 
-        AddCyanHeader(doc, attrs, left, y, width, 6.0, $"{part.Name.ToUpperInvariant()} PART LAMINATE TOTALS", z, TextJustification.MiddleLeft);
-        y -= 6.0;
+        AddCyanHeader(doc, attrs, left, y, width, HeadingRowHeight, $"{part.Name.ToUpperInvariant()} PART LAMINATE TOTALS", z, TextJustification.MiddleLeft);
+        y -= HeadingRowHeight;
 
         foreach (var row in new[]
         {
@@ -459,8 +458,8 @@ public sealed class PartLaminateTableGeometryService
             y -= rowHeight;
         }
 
-        AddCyanHeader(doc, attrs, left, y, width, 6.0, $"{part.Name.ToUpperInvariant()} PART LAMINATE QUANTITY SURVEY", z, TextJustification.MiddleLeft);
-        y -= 6.0;
+        AddCyanHeader(doc, attrs, left, y, width, HeadingRowHeight, $"{part.Name.ToUpperInvariant()} PART LAMINATE QUANTITY SURVEY", z, TextJustification.MiddleLeft);
+        y -= HeadingRowHeight;
 
         var partRows = BuildPartQuantitySurvey(part, materialLookup);
         if (partRows.Count == 0)
@@ -489,10 +488,10 @@ public sealed class PartLaminateTableGeometryService
         var x = left;
         foreach (var zone in zones)
         {
-            AddHeader(doc, attrs, x, y, zoneWidth, 6.0, "TOTALS", z);
+            AddHeader(doc, attrs, x, y, zoneWidth, HeadingRowHeight, "TOTALS", z);
             x += zoneWidth;
         }
-        y -= 6.0;
+        y -= HeadingRowHeight;
 
         foreach (var row in new[] { StackMetricRow.Weight, StackMetricRow.Thickness, StackMetricRow.Fibre })
         {
@@ -500,14 +499,14 @@ public sealed class PartLaminateTableGeometryService
             foreach (var zone in zones)
             {
                 var metric = metrics.TryGetValue(zone.Id, out var value) ? value : new StackMetric();
-                var values = row switch
+                var cellText = row switch
                 {
                     StackMetricRow.Weight => $"{metric.WeightKgPerM2:0.#} kg/m2",
                     StackMetricRow.Thickness => $"{metric.ThicknessMm:0.00} mm",
                     _ => $"{metric.FibreGsm:0} (g/m2)"
                 };
                 AddLightGreyFill(doc, attrs, x, y, zoneWidth, rowHeight, z);
-                DrawCell(doc, attrs, x, y, zoneWidth, rowHeight, values, false, z);
+                DrawCell(doc, attrs, x, y, zoneWidth, rowHeight, cellText, false, z);
                 x += zoneWidth;
             }
             y -= rowHeight;
@@ -980,7 +979,7 @@ public sealed class PartLaminateTableGeometryService
         for (var depth = 0; depth < maxDepth; depth++)
         {
             // Design area gets a blank cell on each header row
-            DrawCell(doc, attrs, left, y, designWidth, 6, "", true, z);
+            DrawCell(doc, attrs, left, y, designWidth, HeadingRowHeight, "", true, z);
             var x = left + designWidth;
             // Coverage zone columns: ancestor name, group-collapsed
             // Always use leaves (zones with area) for column structure — never the parent group zones
@@ -1002,22 +1001,22 @@ public sealed class PartLaminateTableGeometryService
                     }
 
                     var width = (i - start) * zoneWidth;
-                    Color? text = null;
-                    Color? plotText = null;
+                    Color? textColor = null;
+                    Color? plotTextColor = null;
                     Guid? headerLayerId = null;
                     if (ancestor is not null && displays is not null && displays.TryGetValue(ancestor.Id, out var display))
                     {
-                        AddSolidFill(doc, attrs, x, y, width, 6, z, display);
+                        AddSolidFill(doc, attrs, x, y, width, HeadingRowHeight, z, display);
                         var fillAttrs = CoverageFillAttributes(attrs, display.LayerIndex);
-                        text = ContrastingTextColor(fillAttrs.DrawColor(doc));
-                        plotText = ContrastingTextColor(fillAttrs.ComputedPlotColor(doc));
+                        textColor = ContrastingTextColor(fillAttrs.DrawColor(doc));
+                        plotTextColor = ContrastingTextColor(fillAttrs.ComputedPlotColor(doc));
                         headerLayerId = doc.Layers[display.LayerIndex].Id;
                     }
-                    DrawCell(doc, attrs, x, y, width, 6, ancestor?.Name ?? "", true, z, textColor: text, plotTextColor: plotText, headerLayerId: headerLayerId);
+                    DrawCell(doc, attrs, x, y, width, HeadingRowHeight, ancestor?.Name ?? "", true, z, textColor: textColor, plotTextColor: plotTextColor, headerLayerId: headerLayerId);
                     x += width;
                 }
             }
-            y -= 6;
+            y -= HeadingRowHeight;
         }
 
         return y;

@@ -326,7 +326,7 @@ public sealed class SetupWizardService
             materials,
             tableCorner,
             partDisplay);
-        titleBlockService.PlaceTitleBlockOnA2Page(doc, page, titleBlock, optionsStore);
+        titleBlockService.PlaceTitleBlockOnPage(doc, page, titleBlock, optionsStore);
     }
 
     private static void CreateReportSheet(RhinoDoc doc, Layer topLayer, LaminateProject project, IEnumerable<MaterialDefinition> materials, TitleBlockDefinition titleBlock, PluginOptionsStore optionsStore, TitleBlockService titleBlockService, WizardPageSize pageSize)
@@ -347,13 +347,13 @@ public sealed class SetupWizardService
         var tableService = new ReportTableGeometryService();
 
         AddPageBorder(doc, page);
-        var topRight = page.PageHeight - SheetTopMarginMm;
-        tableService.PlaceQuantitySurveyTableOnPage(doc, page, qsRows, new Point3d(SheetSideMarginMm, topRight, 0));
-        tableService.PlaceWeightSummaryTableOnPage(doc, page, summaryRows, new Point3d(page.PageWidth - SheetSideMarginMm, topRight, 0), anchorToTopRight: true);
+        var tableTop = page.PageHeight - SheetTopMarginMm;
+        tableService.PlaceQuantitySurveyTableOnPage(doc, page, qsRows, new Point3d(SheetSideMarginMm, tableTop, 0));
+        tableService.PlaceWeightSummaryTableOnPage(doc, page, summaryRows, new Point3d(page.PageWidth - SheetSideMarginMm, tableTop, 0), anchorToTopRight: true);
 
         var reportBounds = BoundingBoxForLayers(doc, DescendantLayers(doc, topLayer));
         AddReportDetailViews(doc, page, topLayer, reportBounds);
-        titleBlockService.PlaceTitleBlockOnA2Page(doc, page, titleBlock, optionsStore);
+        titleBlockService.PlaceTitleBlockOnPage(doc, page, titleBlock, optionsStore);
     }
 
     private static void AddPageBorder(RhinoDoc doc, RhinoPageView page)
@@ -389,7 +389,7 @@ public sealed class SetupWizardService
         // On A2 each cell is (380 - 8) / 2 = 186 mm wide and (220 - 8) / 2 = 106 mm tall, in a 2
         // by 2 grid.
         var cellWidth = (a2PanelWidth - gap) / 2.0;
-        var topCellHeight = (a2PanelHeight - gap) / 2.0;
+        var cellHeight = (a2PanelHeight - gap) / 2.0;
 
         var views = new[]
         {
@@ -399,7 +399,7 @@ public sealed class SetupWizardService
             new DetailViewSpec("Left", "LEFT VIEW", DefinedViewportProjection.Left, 1, 0)
         };
 
-        AddDetailViews(doc, page, PartDisplayLayers(doc, partLayer), partBounds, left, bottom, cellWidth, topCellHeight, gap, views);
+        AddDetailViews(doc, page, PartDisplayLayers(doc, partLayer), partBounds, left, bottom, cellWidth, cellHeight, gap, views);
     }
 
     private static void AddReportDetailViews(RhinoDoc doc, RhinoPageView page, Layer topLayer, BoundingBox reportBounds)
@@ -410,7 +410,7 @@ public sealed class SetupWizardService
         const double a2PanelWidth = 380.0;
         const double a2PanelHeight = 220.0;
         var cellWidth = (a2PanelWidth - gap) / 2.0;
-        var topCellHeight = (a2PanelHeight - gap) / 2.0;
+        var cellHeight = (a2PanelHeight - gap) / 2.0;
 
         var views = new[]
         {
@@ -421,7 +421,7 @@ public sealed class SetupWizardService
         };
         var reportLayers = new[] { topLayer }.Concat(DescendantLayers(doc, topLayer)).ToList();
 
-        AddDetailViews(doc, page, reportLayers, reportBounds, left, bottom, cellWidth, topCellHeight, gap, views);
+        AddDetailViews(doc, page, reportLayers, reportBounds, left, bottom, cellWidth, cellHeight, gap, views);
     }
 
     private static void AddDetailViews(RhinoDoc doc, RhinoPageView page, IReadOnlyCollection<Layer> displayLayers, BoundingBox bounds, double left, double bottom, double cellWidth, double cellHeight, double gap, IReadOnlyList<DetailViewSpec> views)

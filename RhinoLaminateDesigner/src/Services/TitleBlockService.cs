@@ -60,11 +60,11 @@ public sealed class TitleBlockService
         return SaveSelectedObjects(doc, path, selectedObjects);
     }
 
-    public void PlaceTitleBlockOnA2Page(RhinoDoc doc, RhinoPageView page, Models.TitleBlockDefinition? titleBlock, PluginOptionsStore store)
+    public void PlaceTitleBlockOnPage(RhinoDoc doc, RhinoPageView page, Models.TitleBlockDefinition? titleBlock, PluginOptionsStore store)
     {
         try
         {
-            PlaceTitleBlockOnA2PageCore(doc, page, titleBlock, store);
+            PlaceTitleBlockOnPageCore(doc, page, titleBlock, store);
         }
         catch (Exception ex)
         {
@@ -73,7 +73,7 @@ public sealed class TitleBlockService
         }
     }
 
-    private static void PlaceTitleBlockOnA2PageCore(RhinoDoc doc, RhinoPageView page, Models.TitleBlockDefinition? titleBlock, PluginOptionsStore store)
+    private static void PlaceTitleBlockOnPageCore(RhinoDoc doc, RhinoPageView page, Models.TitleBlockDefinition? titleBlock, PluginOptionsStore store)
     {
         if (titleBlock is null)
         {
