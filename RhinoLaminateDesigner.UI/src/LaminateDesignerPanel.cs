@@ -71,7 +71,7 @@ public sealed class LaminateDesignerPanel : UserControl
           RowStyles = { new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.Percent, 100) },
           Controls =
           {
-            ButtonRow(Button("Export", LaminateExportReportsAction.Run)),
+            ButtonRow(ActionButton("Export", LaminateExportReportsAction.Run)),
             _overview
           }
         }
@@ -82,7 +82,7 @@ public sealed class LaminateDesignerPanel : UserControl
       Padding = new Padding(0, 8, 0, 0),
       Controls =
       {
-        ButtonRow(Button("Insert Weight Table", LaminatePlaceWeightSummaryAction.Run), ReportOptionsButton(false), Button("Insert QS Table", LaminatePlaceQuantitySurveyAction.Run), ReportOptionsButton(true))
+        ButtonRow(ActionButton("Insert Weight Table", LaminatePlaceWeightSummaryAction.Run), ReportOptionsButton(false), ActionButton("Insert QS Table", LaminatePlaceQuantitySurveyAction.Run), ReportOptionsButton(true))
       }
     });
     _tabs.TabPages.Add(_materialsTab);
@@ -159,7 +159,7 @@ public sealed class LaminateDesignerPanel : UserControl
     return row;
   }
 
-  private Button Button(string text, System.Func<Rhino.RhinoDoc, Rhino.Commands.Result> action)
+  private Button ActionButton(string text, System.Func<Rhino.RhinoDoc, Rhino.Commands.Result> action)
   {
     var button = new Button { AutoSize = true, Text = text, Margin = new Padding(0, 0, 6, 4) };
     button.Click += (_, _) =>
@@ -229,17 +229,17 @@ public sealed class LaminateDesignerPanel : UserControl
       MessageBox.Show(this, ex.Message, "Coverage hierarchy requires correction");
       return;
     }
-    var point = new Rhino.Input.Custom.GetPoint();
-    point.SetCommandPrompt("Pick insertion point for " + selected.Part.Name + " part table");
-    point.AcceptNothing(true);
-    if (point.Get() != Rhino.Input.GetResult.Point) return;
+    var getPoint = new Rhino.Input.Custom.GetPoint();
+    getPoint.SetCommandPrompt("Pick insertion point for " + selected.Part.Name + " part table");
+    getPoint.AcceptNothing(true);
+    if (getPoint.Get() != Rhino.Input.GetResult.Point) return;
 
     var materials = new MaterialLibraryStore().Load();
     new PartLaminateTableGeometryService().PlacePartTable(
       doc,
       selected.Part,
       materials,
-      point.Point());
+      getPoint.Point());
     Rhino.RhinoApp.WriteLine("Placed linked laminate table for " + selected.Part.Name + ".");
     RefreshViewSafe();
   }
@@ -554,8 +554,7 @@ public sealed class LaminateDesignerPanel : UserControl
       return;
     }
 
-    var once = selectedParts.Count == 1;
-    var targetText = once
+    var targetText = selectedParts.Count == 1
       ? "\"" + selectedParts[0].Name + "\""
       : $"{selectedParts.Count} selected moulded parts";
 
@@ -603,8 +602,7 @@ public sealed class LaminateDesignerPanel : UserControl
       return;
     }
 
-    var materialStore = new MaterialLibraryStore();
-    var materials = materialStore.Load();
+    var materials = new MaterialLibraryStore().Load();
     MouldedPart? baseline;
     try { baseline = existingPart is null ? null : CoverageZoneSyncService.ReadForEditing(doc, existingPart); }
     catch (System.Exception ex) { MessageBox.Show(this, ex.Message, "BelvaTra"); return; }

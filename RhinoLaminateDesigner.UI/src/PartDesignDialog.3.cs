@@ -445,9 +445,8 @@ namespace RhinoLaminateDesigner.UI
                 MessageBox.Show(this, "Select a laminate layer to duplicate.", "BelvaTra", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            var state = CaptureLayerState(_layers.CurrentRow);
             // The copy is appended at the bottom, not inserted after the source.
-            RestoreLayerState(state);
+            RestoreLayerState(CaptureLayerState(_layers.CurrentRow));
             RenumberLayers();
             RefreshStackSummary();
             _layers.CurrentCell = _layers.Rows[^1].Cells[0];
@@ -458,9 +457,9 @@ namespace RhinoLaminateDesigner.UI
             // Coverage is keyed by zone column name, ignoring case, and RestoreLayerState matches
             // on the same names; a zone missing from the state restores as 0.
             var coverage = ZoneColumns()
-                .Select(column => new { ZoneName = column.Name, Selected = CoverageCount(row.Cells[column.Name].Value) })
-                .Where(item => !string.IsNullOrWhiteSpace(item.ZoneName))
-                .ToDictionary(item => item.ZoneName, item => item.Selected, StringComparer.OrdinalIgnoreCase);
+                .Select(column => new { ColumnName = column.Name, Count = CoverageCount(row.Cells[column.Name].Value) })
+                .Where(item => !string.IsNullOrWhiteSpace(item.ColumnName))
+                .ToDictionary(item => item.ColumnName, item => item.Count, StringComparer.OrdinalIgnoreCase);
             return new LayerGridState(
                 MaterialTypeCatalog.Normalize(Convert.ToString(row.Cells["Order"].Value)),
                 Convert.ToString(row.Cells["Layup"].Value) ?? "Vacuum",

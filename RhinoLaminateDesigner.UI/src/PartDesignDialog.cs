@@ -47,12 +47,11 @@ public sealed partial class PartDesignDialog : Form
         }
         // Zones are keyed by their full hierarchy path, ignoring case. BuildLayer resolves zone
         // references through this key, so a duplicate path here would throw.
-        var zonesById = zones.ToDictionary(zone => CoverageZoneHierarchy.Path(zones, zone), StringComparer.OrdinalIgnoreCase);
+        var zonesByPath = zones.ToDictionary(zone => CoverageZoneHierarchy.Path(zones, zone), StringComparer.OrdinalIgnoreCase);
         var layers = new List<LaminateLayer>();
         for (var i = 0; i < _layers.Rows.Count; i++)
         {
-            var row = _layers.Rows[i];
-            var layer = BuildLayer(row, i + 1, zonesById);
+            var layer = BuildLayer(_layers.Rows[i], i + 1, zonesByPath);
             if (layer is not null) layers.Add(layer);
         }
         if (layers.Count == 0)
@@ -362,8 +361,7 @@ public sealed partial class PartDesignDialog : Form
         {
             foreach (var column in ZoneColumns())
             {
-                var rowIndex = row.Index;
-                row.Cells[column.Name].Value = existingSelections.TryGetValue((rowIndex, column.Name), out var count) ? count : 0;
+                row.Cells[column.Name].Value = existingSelections.TryGetValue((row.Index, column.Name), out var count) ? count : 0;
             }
         }
         _syncingZoneColumns = false;
@@ -391,10 +389,9 @@ public sealed partial class PartDesignDialog : Form
             var defaultCount = 0;
             if (existingLayer is not null && _existingPart is not null)
             {
-                var part = _existingPart;
                 // Existing ply counts are matched by the zone Id embedded in the column name.
                 // Zones not in the saved part default to 0.
-                var zone = part.Zones.FirstOrDefault(zone => $"{ZoneColumnPrefix}{zone.Id:N}" == column.Name);
+                var zone = _existingPart.Zones.FirstOrDefault(zone => $"{ZoneColumnPrefix}{zone.Id:N}" == column.Name);
                 defaultCount = zone is null ? 0 : existingLayer.PlyCountFor(zone.Id);
             }
             row.Cells[column.Name].Value = defaultCount;
