@@ -42,3 +42,18 @@ public static class TitleBlockCaptureCoordinator
         TitleBlocksChanged?.Invoke(selectedId);
     }
 }
+
+/// <summary>
+/// Exactly one outcome holds: Saved has Success true, Cancelled has WasCancelled true, and Failed
+/// has both false with a message.
+/// </summary>
+public sealed record TitleBlockCaptureResult(
+    bool Success,
+    bool WasCancelled,
+    int ObjectCount,
+    string Message)
+{
+    public static TitleBlockCaptureResult Saved(int objectCount) => new(true, false, objectCount, string.Empty);
+    public static TitleBlockCaptureResult Cancelled() => new(false, true, 0, string.Empty);
+    public static TitleBlockCaptureResult Failed(string message) => new(false, false, 0, message);
+}

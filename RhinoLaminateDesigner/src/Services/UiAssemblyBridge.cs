@@ -4,21 +4,6 @@ using Rhino.Commands;
 
 namespace RhinoLaminateDesigner.Services;
 
-/// <summary>
-/// Exactly one outcome holds: Saved has Success true, Cancelled has WasCancelled true, and Failed
-/// has both false with a message.
-/// </summary>
-public sealed record TitleBlockCaptureResult(
-    bool Success,
-    bool WasCancelled,
-    int ObjectCount,
-    string Message)
-{
-    public static TitleBlockCaptureResult Saved(int objectCount) => new(true, false, objectCount, string.Empty);
-    public static TitleBlockCaptureResult Cancelled() => new(false, true, 0, string.Empty);
-    public static TitleBlockCaptureResult Failed(string message) => new(false, false, 0, message);
-}
-
 internal static class UiAssemblyBridge
 {
     private const string UiAssemblyName = "BelvaTra.UI";
@@ -80,22 +65,5 @@ internal static class UiAssemblyBridge
 
         // Passing true makes a missing type throw here, which Invoke then reports.
         return uiAssembly.GetType(BridgeTypeName, true)!;
-    }
-}
-
-public static class WizardPageLayout
-{
-    public static (double Width, double Height) Dimensions(WizardPageSize size)
-    {
-        // Sizes are landscape width by height in millimetres, each the next size halved along its
-        // long side.
-        var (width, height) = size switch
-        {
-            WizardPageSize.A1 => (841, 594),
-            WizardPageSize.A2 => (594, 420),
-            WizardPageSize.A3 => (420, 297),
-            _ => throw new ArgumentOutOfRangeException(nameof(size))
-        };
-        return (width, height);
     }
 }
